@@ -15,6 +15,11 @@ namespace ModbusTool
     public sealed class CsvSessionLogger : IDisposable
     {
         /// <summary>
+        /// Blocks that may wait for the writer before logging stops as full.
+        /// </summary>
+        private const Int32 QueueCapacity = 10000;
+
+        /// <summary>
         /// Holds snapshots, not caller objects, so the producer may change its results after
         /// enqueueing.
         /// </summary>
@@ -27,6 +32,14 @@ namespace ModbusTool
         private String failure;
         private Boolean completed;
         private Boolean disposed;
+
+        /// <summary>
+        /// Logs to a new file; an existing file is never overwritten or appended to.
+        /// </summary>
+        public CsvSessionLogger(String path)
+            : this(delegate { return ResultCsv.Open(path, FileMode.CreateNew); }, QueueCapacity)
+        {
+        }
 
         internal CsvSessionLogger(Func<TextWriter> writerFactory, Int32 capacity)
         {

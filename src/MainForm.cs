@@ -591,7 +591,9 @@ namespace ModbusTool
 
         private void ChangeBlocks(string action)
         {
-            CommitConfiguration();int selected=blocksGrid.CurrentCell==null?0:blocksGrid.CurrentCell.RowIndex;
+            // The selection is read before the commit, because a pending commit reloads the
+            // tables and moves the current cell back to the first row.
+            int selected=blocksGrid.CurrentCell==null?0:blocksGrid.CurrentCell.RowIndex;CommitConfiguration();
             ToolProfile copy=ProfileStore.Clone(profile);
             if(action=="add"||action=="duplicate")
             {

@@ -285,7 +285,7 @@ namespace ModbusTool
                 signal.BitIndex == null ? "" : signal.BitIndex.Value.ToString(System.Globalization.CultureInfo.InvariantCulture), signal.Inverted);
             // The Tag keeps the key the signal had when loaded, so graph references can follow
             // renames. Rows added or duplicated here have no Tag.
-            table.Rows[i].Tag = signal.Key;
+            if (source.Signals.Contains(signal)) table.Rows[i].Tag = signal.Key;
             ConfigureRow(table.Rows[i], false);
         }
         void ConfigureRow(DataGridViewRow row, bool normalize)
