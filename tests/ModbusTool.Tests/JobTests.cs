@@ -227,7 +227,6 @@ namespace ModbusTool.Tests
             Assert.Equal(new double?[] { null, null, 4 }, buffer.ToArray().Select(p => p.Value));
             Assert.Equal(start.AddSeconds(1), buffer.ToArray()[0].TimestampUtc);
             ToolProfile profile = Sample.Profile(502);
-            profile.GraphSignals.AddRange(new[] { "a", "b", "c", "d", "e" });
             Assert.Equal("Graf může obsahovat nejvýše čtyři signály.", Assert.ThrowsAny<FormatException>(() => ProfileStore.Validate(WithGraphs(profile, 5))).Message);
             ProfileStore.Validate(WithGraphs(profile, 4));
         }

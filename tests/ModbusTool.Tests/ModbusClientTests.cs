@@ -61,8 +61,7 @@ namespace ModbusTool.Tests
             using (LoopbackDevice device = new LoopbackDevice(answer))
             using (ModbusTcpClient client = new ModbusTcpClient("127.0.0.1", device.Port))
             {
-                Task<ushort[]> read = client.ReadRegistersAsync(1, 3, 0, 2, 300, CancellationToken.None);
-                Exception error = Assert.Throws<AggregateException>(() => read.Wait()).InnerException;
+                Exception error = ReadFails(client, timeoutMs: 300);
                 Assert.Equal(message, error.Message);
                 Assert.IsType(fault == "silent" ? typeof(TimeoutException) : fault == "exception" ? typeof(ModbusException) : typeof(IOException), error);
             }
