@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.ComponentModel;
-using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.IO;
 using System.IO.Ports;
@@ -10,9 +8,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Runtime.Serialization.Json;
 using System.Windows.Forms;
-using System.Windows.Forms.DataVisualization.Charting;
 
 namespace ModbusTool
 {

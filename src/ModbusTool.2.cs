@@ -1,13 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
-using System.Windows.Forms.DataVisualization.Charting;
-using System.Runtime.Serialization.Json;
-using Microsoft.VisualBasic.Devices;
 
 namespace ModbusTool
 {

@@ -1,16 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.IO.Ports;
-using System.Net.Sockets;
-using System.Runtime.Serialization.Json;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Diagnostics.CodeAnalysis;
 using System.Windows.Forms;
-using System.Windows.Forms.DataVisualization.Charting;
-using System.Xml.Serialization;
 
 namespace ModbusTool
 {

@@ -1,13 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Printing;
-using System.Drawing.Text;
 using System.Globalization;
-using System.IO.Ports;
-using System.Net.Sockets;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 
