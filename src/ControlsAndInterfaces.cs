@@ -102,7 +102,7 @@ namespace ModbusTool
     {
         public override Size GetPreferredSize(Size proposedSize)
         {
-            Size base_ = base.GetPreferredSize(proposedSize);
+            Size preferred = base.GetPreferredSize(proposedSize);
             int height = Padding.Vertical;
             foreach (Control control in Controls)
                 if (control.Visible)
@@ -114,7 +114,7 @@ namespace ModbusTool
                     height = Math.Max(height, child + control.Margin.Vertical
                         + Padding.Vertical);
                 }
-            return new Size(base_.Width, Math.Max(base_.Height, height));
+            return new Size(preferred.Width, Math.Max(preferred.Height, height));
         }
     }
 
@@ -243,7 +243,7 @@ namespace ModbusTool
     public interface IModbusReadClient : IDisposable
     {
         Task<ushort[]> ReadRegistersAsync(byte unitId, byte function, ushort startAddress, ushort count, int timeoutMs, CancellationToken cancellationToken);
-        Task<Boolean[]> ReadBitsAsync(byte unitId, byte function, ushort startAddress, ushort count, int timeoutMs, CancellationToken cancellationToken);
+        Task<bool[]> ReadBitsAsync(byte unitId, byte function, ushort startAddress, ushort count, int timeoutMs, CancellationToken cancellationToken);
     }
 
     interface ISerialLine : IDisposable

@@ -38,7 +38,7 @@ namespace ModbusTool
         private readonly Label summaryLabel;
         private readonly DataGridView blocksGrid;
         private readonly DataGridView valuesGrid;
-        private readonly DataGridView grid;
+        private readonly DataGridView rawGrid;
         private readonly DataGridView binaryGrid;
         private readonly ComboBox blockSelector;
         private readonly Label rawStatusLabel;
@@ -90,7 +90,7 @@ namespace ModbusTool
             logStatusLabel=new Label{Name="logStatusLabel",AutoSize=true,ForeColor=Muted,Margin=new Padding(12,6,0,0)};
             statusLabel=new Label{Name="statusLabel",Dock=DockStyle.Fill,ForeColor=Muted};
             summaryLabel=new Label{Name="summaryLabel",Dock=DockStyle.Fill,ForeColor=Muted};
-            blocksGrid=CreateGrid("blocksGrid",false); valuesGrid=CreateGrid("valuesGrid",true); grid=CreateGrid("grid",true); binaryGrid=CreateGrid("binaryGrid",true);
+            blocksGrid=CreateGrid("blocksGrid",false); valuesGrid=CreateGrid("valuesGrid",true); rawGrid=CreateGrid("grid",true); binaryGrid=CreateGrid("binaryGrid",true);
             blockSelector=new ComboBox{Name="blockSelector",DropDownStyle=ComboBoxStyle.DropDownList,Width=260};
             rawStatusLabel=new Label{Name="rawStatusLabel",AutoSize=true,ForeColor=Muted,Margin=new Padding(12,8,0,0)};
             tabs=new BrandedTabControl{Name="tabs",Dock=DockStyle.Fill};
@@ -216,7 +216,7 @@ namespace ModbusTool
             stopBitsBox.SelectedIndexChanged+=delegate{ConfigurationChanged();};
             refreshPortsButton.Click+=delegate{TryAction(RefreshPorts);};
             createBitsButton.Click+=delegate{TryAction(CreateBitSignals);};
-            grid.SelectionChanged+=delegate{UpdateCreateBitsButton();};
+            rawGrid.SelectionChanged+=delegate{UpdateCreateBitsButton();};
             // TextChanged is hooked as well, because typed digits do not raise ValueChanged until
             // the box validates.
             foreach(NumericUpDown field in new[]{portBox,timeoutBox,intervalBox,baudRateBox}){field.ValueChanged+=delegate{ConfigurationChanged();};field.TextChanged+=delegate{ConfigurationChanged();};}
@@ -315,9 +315,9 @@ namespace ModbusTool
             FlowLayoutPanel rawActions=Flow();rawActions.Controls.AddRange(new Control[]{blockSelector,createBitsButton,rawStatusLabel});
             rawLayout.Controls.Add(rawActions,0,0);
             foreach(string[] column in new[] {new[]{"address","Adresa (od 0)"},new[]{"unsigned","UInt16 · DEC"},new[]{"signed","Int16 · DEC"},new[]{"hex","HEX"},new[]{"bits","Bity · 15 … 0"}})
-                AddTextColumn(grid,column[0],column[1],column[0]=="bits"?250:160,true);
-            grid.AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.Fill;
-            rawLayout.Controls.Add(grid,0,1);rawTab.Controls.Add(rawLayout);tabs.TabPages.Add(rawTab);
+                AddTextColumn(rawGrid,column[0],column[1],column[0]=="bits"?250:160,true);
+            rawGrid.AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.Fill;
+            rawLayout.Controls.Add(rawGrid,0,1);rawTab.Controls.Add(rawLayout);tabs.TabPages.Add(rawTab);
 
             TabPage graphTab=new TabPage("Grafy"){Padding=new Padding(8),BackColor=Color.White};
             graphTab.Controls.Add(graphs);tabs.TabPages.Add(graphTab);
@@ -487,7 +487,7 @@ namespace ModbusTool
                 blockSelector.Items.Clear();blockSelector.Items.AddRange(profile.Blocks.Select(b=>(object)b.Name).ToArray());
                 // Cached results are keyed by block name and may no longer match the blocks, so
                 // they are cleared with the tables.
-                lastAttempts.Clear();lastGood.Clear();grid.Rows.Clear();
+                lastAttempts.Clear();lastGood.Clear();rawGrid.Rows.Clear();
                 // Setting the index raises SelectedIndexChanged, which fills the raw grid from the
                 // now empty cache.
                 if(blockSelector.Items.Count>0)blockSelector.SelectedIndex=0;
@@ -653,8 +653,8 @@ namespace ModbusTool
             // The address and block are read before CommitConfiguration, because a pending commit
             // reloads the tables, which clears the raw grid and resets the block selector. After
             // that, CurrentRow and SelectedItem would no longer describe what the user picked.
-            if(running || grid.CurrentRow == null)return;
-            int address = ParseAddress(Convert.ToString(grid.CurrentRow.Cells["address"].Value));
+            if(running || rawGrid.CurrentRow == null)return;
+            int address = ParseAddress(Convert.ToString(rawGrid.CurrentRow.Cells["address"].Value));
             int blockIndex = profile.Blocks.FindIndex(b=>string.Equals(b.Name,Convert.ToString(blockSelector.SelectedItem),StringComparison.OrdinalIgnoreCase));
             CommitConfiguration();
             // The bounds are checked after the commit because the commit may have replaced the
@@ -816,7 +816,7 @@ namespace ModbusTool
         {
             // Tab 0 copies blocks, 1 values and 4 binary inputs. Any other tab, including the
             // graph tab, copies the raw register grid.
-            DataGridView table=tabs.SelectedIndex==0?blocksGrid:tabs.SelectedIndex==1?valuesGrid:tabs.SelectedIndex==4?binaryGrid:grid;
+            DataGridView table=tabs.SelectedIndex==0?blocksGrid:tabs.SelectedIndex==1?valuesGrid:tabs.SelectedIndex==4?binaryGrid:rawGrid;
             if(table.Rows.Count==0)return;
             StringBuilder text=new StringBuilder();
             text.AppendLine(string.Join("\t",table.Columns.Cast<DataGridViewColumn>().Where(c=>c.Visible).Select(c=>c.HeaderText)));
@@ -977,7 +977,7 @@ namespace ModbusTool
             string name=Convert.ToString(blockSelector.SelectedItem);
             BlockReadResult result;
             if(string.IsNullOrEmpty(name)||!lastGood.TryGetValue(name,out result))
-            { grid.Rows.Clear();rawStatusLabel.Text="Žádné úspěšné hodnoty.";UpdateCreateBitsButton();return; }
+            { rawGrid.Rows.Clear();rawStatusLabel.Text="Žádné úspěšné hodnoty.";UpdateCreateBitsButton();return; }
             BlockReadResult latest;lastAttempts.TryGetValue(name,out latest);
             // The view is stale when the latest attempt for the block failed after an earlier
             // success.
@@ -986,15 +986,15 @@ namespace ModbusTool
             rawStatusLabel.ForeColor=stale?Color.Firebrick:Muted;
             tips.SetToolTip(rawStatusLabel,stale?latest.Error:"Surové registry posledního úspěšného čtení.");
             bool boolean=result.Block.Function==1||result.Block.Function==2;
-            grid.Columns["unsigned"].HeaderText=boolean?"Stav · 0/1":"UInt16 · DEC";
-            grid.Columns["signed"].Visible=grid.Columns["hex"].Visible=grid.Columns["bits"].Visible=!boolean;
+            rawGrid.Columns["unsigned"].HeaderText=boolean?"Stav · 0/1":"UInt16 · DEC";
+            rawGrid.Columns["signed"].Visible=rawGrid.Columns["hex"].Visible=rawGrid.Columns["bits"].Visible=!boolean;
             int rows=boolean?result.Bits.Length:result.Registers.Length;
             // Rows are rebuilt only when the count changes, so the cells keep their old values and
             // SetChangedValue can mark what changed between reads.
-            if(grid.Rows.Count!=rows){grid.Rows.Clear();grid.Rows.Add(rows);}
+            if(rawGrid.Rows.Count!=rows){rawGrid.Rows.Clear();rawGrid.Rows.Add(rows);}
             for(int i=0;i<rows;i++)
             {
-                DataGridViewRow row=grid.Rows[i];
+                DataGridViewRow row=rawGrid.Rows[i];
                 // The address is the block start plus the row offset; a block at 100 shows rows
                 // 100, 101 and so on.
                 row.Cells[0].Value=(result.Block.Address+i).ToString(CultureInfo.InvariantCulture);
@@ -1019,7 +1019,7 @@ namespace ModbusTool
             ReadBlock block=profile==null?null:profile.Blocks.FirstOrDefault(b=>string.Equals(b.Name,Convert.ToString(blockSelector.SelectedItem),StringComparison.OrdinalIgnoreCase));
             // Bit signals can be created only from a selected row of an FC03 or FC04 block while
             // idle.
-            createBitsButton.Enabled=!running&&block!=null&&(block.Function==3||block.Function==4)&&grid.CurrentRow!=null;
+            createBitsButton.Enabled=!running&&block!=null&&(block.Function==3||block.Function==4)&&rawGrid.CurrentRow!=null;
         }
 
         private void ApplyBinaryResult(BlockReadResult result)
@@ -1084,7 +1084,7 @@ namespace ModbusTool
         {
             graphs.Render();
             DateTime now=DateTime.UtcNow;
-            foreach(DataGridView table in new[]{valuesGrid,grid,binaryGrid})
+            foreach(DataGridView table in new[]{valuesGrid,rawGrid,binaryGrid})
                 foreach(DataGridViewRow row in table.Rows)
                     foreach(DataGridViewCell cell in row.Cells)
                     {
