@@ -393,29 +393,13 @@ namespace ModbusTool
                 Math.Max(0, ClientSize.Height - top - 3));
             // The 4 px white pen covers the native pane edge first. The 1 px brand border must be
             // drawn afterwards, or the white stroke would erase it.
-            Pen erase = new Pen(Color.White, 4F);
-            try
+            using (Pen erase = new Pen(Color.White, 4F))
             {
                 graphics.DrawRectangle(erase, pane);
             }
-            finally
-            {
-                if (erase != null)
-                {
-                    erase.Dispose();
-                }
-            }
-            Pen border = new Pen(Branding.Border);
-            try
+            using (Pen border = new Pen(Branding.Border))
             {
                 graphics.DrawRectangle(border, pane);
-            }
-            finally
-            {
-                if (border != null)
-                {
-                    border.Dispose();
-                }
             }
         }
     }

@@ -665,11 +665,10 @@ namespace ModbusTool
             int added=0;
             for(int bit=0;bit<16;bit++)
             {
-                int index=bit;
                 // A register bit counts as already present only for an exact match: same block,
                 // address and bit index, with AB order and not inverted.
                 if(copy.Signals.Any(s=>string.Equals(s.Block,block.Name,StringComparison.OrdinalIgnoreCase)&&s.Address==address&&
-                    string.Equals(s.DataType,"Bit",StringComparison.OrdinalIgnoreCase)&&s.BitIndex==index&&
+                    string.Equals(s.DataType,"Bit",StringComparison.OrdinalIgnoreCase)&&s.BitIndex==bit&&
                     string.Equals(s.Order,"AB",StringComparison.OrdinalIgnoreCase)&&!s.Inverted))continue;
                 string name="Bit"+bit;int suffix=2;
                 while(copy.Signals.Any(s=>string.Equals(s.Block,block.Name,StringComparison.OrdinalIgnoreCase)&&string.Equals(s.Name,name,StringComparison.OrdinalIgnoreCase)))name="Bit"+bit+"_"+suffix++;
@@ -766,8 +765,7 @@ namespace ModbusTool
                 using(SaveFileDialog dialog=new SaveFileDialog{Filter="CSV (*.csv)|*.csv",FileName="mereni-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+".csv"})
                 {
                     if(dialog.ShowDialog(this)!=DialogResult.OK)return;
-                    string path=dialog.FileName;
-                    await ExportSnapshotAsync(path);
+                    await ExportSnapshotAsync(dialog.FileName);
                 }
             }
             catch(Exception error)

@@ -42,7 +42,7 @@ namespace ModbusTool
             // character: 3500 * 11 / 9600 = 4.01, which rounds up to 5 ms. Above 19200 baud a
             // fixed 2 ms is used.
             frameGapMs = copy.BaudRate > 19200 ? 2 : Math.Max(1, (int)Math.Ceiling(3500.0 * bitsPerCharacter / copy.BaudRate));
-            disposedToken = this.disposal.Token;
+            disposedToken = disposal.Token;
         }
 
         private static void ValidateSettings(SerialConnectionSettings settings)
@@ -256,7 +256,7 @@ namespace ModbusTool
             while (clock.Milliseconds < until)
             {
                 token.ThrowIfCancellationRequested();
-                clock.Wait((int)Math.Min(25, until - clock.Milliseconds), token);
+                clock.Wait((int)Math.Min(ReadSliceMs, until - clock.Milliseconds), token);
             }
             token.ThrowIfCancellationRequested();
         }

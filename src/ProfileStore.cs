@@ -15,8 +15,8 @@ namespace ModbusTool
     /// </summary>
     public static class ProfileStore
     {
-        private static readonly string[] BlockColumns = new string[6] { "block", "unit_id", "function", "address", "count", "enabled" };
-        private static readonly string[] SignalColumns = new string[9]
+        private static readonly string[] BlockColumns = new string[] { "block", "unit_id", "function", "address", "count", "enabled" };
+        private static readonly string[] SignalColumns = new string[]
         {
             "block",
             "name",
@@ -32,7 +32,7 @@ namespace ModbusTool
         /// These signal columns may be absent from an imported CSV; a missing bit_index reads as
         /// null and a missing inverted reads as false.
         /// </summary>
-        private static readonly string[] OptionalSignalColumns = new string[2] { "bit_index", "inverted" };
+        private static readonly string[] OptionalSignalColumns = new string[] { "bit_index", "inverted" };
 
         /// <summary>
         /// Derives from FormatException, so callers that catch FormatException also receive
@@ -96,7 +96,7 @@ namespace ModbusTool
         Check(System.Text.RegularExpressions.Regex.IsMatch(profile.Serial.PortName ?? "", "\\ACOM[1-9][0-9]*\\z", System.Text.RegularExpressions.RegexOptions.IgnoreCase), "Port musí být název COM portu, například COM3.", null, null, "port_name");
         Check(profile.Serial.BaudRate >= 1200 && profile.Serial.BaudRate <= 115200, "Rychlost musí být 1200 až 115200 baudů.", null, null, "baud_rate");
         Check(profile.Serial.DataBits == 8, "Modbus RTU vyžaduje 8 datových bitů.", null, null, "data_bits");
-        Check(string.Equals(profile.Serial.Parity, "None", System.StringComparison.OrdinalIgnoreCase) || string.Equals(profile.Serial.Parity, "Even", System.StringComparison.OrdinalIgnoreCase) || string.Equals(profile.Serial.Parity, "Odd", System.StringComparison.OrdinalIgnoreCase), "Parita musí být None, Even nebo Odd.", null, null, "parity");
+        Check(string.Equals(profile.Serial.Parity, "None", StringComparison.OrdinalIgnoreCase) || string.Equals(profile.Serial.Parity, "Even", StringComparison.OrdinalIgnoreCase) || string.Equals(profile.Serial.Parity, "Odd", StringComparison.OrdinalIgnoreCase), "Parita musí být None, Even nebo Odd.", null, null, "parity");
         Check(profile.Serial.StopBits == 1 || profile.Serial.StopBits == 2, "Počet stop bitů musí být 1 nebo 2.", null, null, "stop_bits");
       }
       else {
@@ -139,8 +139,8 @@ namespace ModbusTool
         ReadBlock block;
         // Check throws before block is used, so block is never null below.
         Check(blocks.TryGetValue(signal.Block, out block), "Signál „" + signal.Name + "“ odkazuje na neexistující blok „" + signal.Block + "“.", null, signal, "block");
-        bool isBool = string.Equals(signal.DataType, "Bool", System.StringComparison.OrdinalIgnoreCase);
-        bool isBit = string.Equals(signal.DataType, "Bit", System.StringComparison.OrdinalIgnoreCase);
+        bool isBool = string.Equals(signal.DataType, "Bool", StringComparison.OrdinalIgnoreCase);
+        bool isBit = string.Equals(signal.DataType, "Bit", StringComparison.OrdinalIgnoreCase);
         Check(block.Function <= 2 ? isBool : !isBool, "FC01/FC02 vyžadují typ Bool; registr FC03/FC04 lze číst číselným typem nebo Bit.", block, signal, "type");
         int count = 1;
         if (!isBool) {
