@@ -172,7 +172,7 @@ namespace ModbusTool
         }
     }
 
-    /// <summary>Invariant, spreadsheet-friendly CSV shared by GUI and CLI.</summary>
+    /// <summary>Invariant, spreadsheet-friendly CSV shared by the session log and the results export.</summary>
     public static class ResultCsv
     {
         private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;

@@ -477,7 +477,7 @@ namespace ModbusTool
                     // Graphs can be ticked only for signals that are enabled and whose block is
                     // enabled too.
                     valuesGrid.Rows[row].Cells["graph"].ReadOnly=!enabled;
-                    // All bitová pole are grouped on one Binární vstupy page.
+                    // Binary signals are also listed on the Binární vstupy page.
                     if(SignalDecoder.IsBinary(signal.DataType))
                     {
                         int binaryRow=binaryGrid.Rows.Add("?  Neznámý",signal.Block,signal.Name,signal.Address+(signal.BitIndex.HasValue?" / bit "+signal.BitIndex.Value:""),"",enabled?"Čeká":"Vypnuto");

@@ -90,7 +90,7 @@ namespace ModbusTool
 
                 try
                 {
-                    // Cancellation tokentu předáváme každému asynchronnímu čtení a zápisu tak, aby čekající operace nikdy nečekaly jen na timeout.
+                    // Cancellation token předáváme každému asynchronnímu čtení a zápisu, aby čekající operace nikdy nečekaly jen na timeout.
                     token.ThrowIfCancellationRequested();
                     client = await GetConnectionAsync(token).ConfigureAwait(false);
                     NetworkStream stream = client.GetStream();
@@ -326,8 +326,8 @@ namespace ModbusTool
         }
 
         // Starší .NET Framework 4.8 nemá Task.WaitAsync(CancellationToken).
-        // Tento pomocník umožní okamžité zrušení probíhajícího connect/read/write, aniž by vedl ke klasickému deadlocku: připojená cancellation token.
-        // Dokončení původního tasku se pouze observeuje jinou continuation, pokud už byl operaci zrušen.
+        // Tento pomocník při zrušení tokenu okamžitě ukončí čekání na probíhající connect/read/write a nečeká, až task doběhne.
+        // Na task, na který se už nečeká, se jen připojí continuation, která převezme jeho případnou chybu.
         private static async Task AwaitWithCancellation(Task task, CancellationToken token)
         {
             // An abandoned task is given an observer, so an exception it raises later does not go
@@ -423,8 +423,8 @@ namespace ModbusTool
                 disposed = true;
             }
 
-            // Uzavření socketu odblokuje navazující async connect/read/write. Samotné vlastnictví requestGate dál zajišťuje, že se zdroje
-            // nebudou uvolňovat pod aktivní operací; čekající volání pak dostanou ObjectDisposedException místo přístupu k odeslaným zdrojům.
+            // Uzavření socketu odblokuje probíhající async connect/read/write. Vlastnictví requestGate dál zajišťuje, že se zdroje
+            // nebudou uvolňovat pod aktivní operací; čekající volání pak dostanou ObjectDisposedException místo přístupu k uvolněným zdrojům.
             disposal.Cancel();
             // This also closes an idle connection that no operation token is watching.
             CloseConnection();
