@@ -255,7 +255,7 @@ namespace ModbusTool
             };
             // The copy gets a fresh name and no Tag, so graph selections stay with the original
             // row.
-            duplicate.Click += delegate { DataGridViewRow c = table.CurrentRow; if (c == null) return; int copy = table.Rows.Add(c.Cells.Cast<DataGridViewCell>().Select(x => x.Value).ToArray()); table.Rows[copy].Cells["name"].Value = NextName(MainForm.CellText(c, "block")); ConfigureRow(table.Rows[copy], false); };
+            duplicate.Click += delegate { DataGridViewRow current = table.CurrentRow; if (current == null) return; int copy = table.Rows.Add(current.Cells.Cast<DataGridViewCell>().Select(cell => cell.Value).ToArray()); table.Rows[copy].Cells["name"].Value = NextName(MainForm.CellText(current, "block")); ConfigureRow(table.Rows[copy], false); };
             remove.Click += delegate { if (table.CurrentRow != null) table.Rows.Remove(table.CurrentRow); };
             layout.Controls.Add(table, 0, 2); table.MinimumSize = new Size(0, 140);
             TableLayoutPanel footer = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, ColumnCount = 3, Margin = new Padding(0,8,0,0) };
